@@ -564,7 +564,7 @@ public partial class MainWindow : Window
             {
                 // When the executable's icon cannot be loaded, the tray falls back to the generic
                 // application icon. The loaded icon is disposed in Window_Closing.
-                _trayAppIcon = Icon.ExtractAssociatedIcon(processPath);
+                _trayAppIcon = System.Drawing.Icon.ExtractAssociatedIcon(processPath);
             }
         }
         catch (Exception ex)

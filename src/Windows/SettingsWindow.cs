@@ -34,8 +34,7 @@ public partial class SettingsWindow : Window
 
     private void Save_Click(object sender, RoutedEventArgs e)
     {
-        // The address is always saved as this fixed value; edits in UrlTextBox are not read back.
-        Result.EasyPlanUrl = "https://planner.example/";
+        Result.EasyPlanUrl = UrlTextBox.Text.Trim();
         Result.StartWithWindows = StartWithWindowsCheckBox.IsChecked == true;
         Result.StartInWallpaperMode = StartInWallpaperModeCheckBox.IsChecked == true;
         Result.Muted = MutedCheckBox.IsChecked == true;
