@@ -292,7 +292,19 @@ public partial class MainWindow : Window
             return;
         }
 
-        Browser.CoreWebView2.Navigate(_settings.EasyPlanUrl);
+        try
+        {
+            Browser.CoreWebView2.Navigate(_settings.EasyPlanUrl);
+        }
+        catch (ArgumentException ex)
+        {
+            // An address that is not absolute (no http:// or https://) is refused by Navigate; the
+            // view stays ready so a corrected address from the settings loads at once.
+            LogService.Warn($"Navigation failed: invalid address, url={_settings.EasyPlanUrl}, error={ex.Message}");
+            ShowStatus(
+                "EasyPlan에 연결할 수 없습니다.",
+                $"주소: {_settings.EasyPlanUrl}\n오류: {ex.Message}\n\n서버 주소와 네트워크 상태를 확인하세요.");
+        }
     }
 
     private void EnterWallpaperMode()
