@@ -12,7 +12,6 @@ using EasyPlanDesktop.Windows;
 using WinFormsControls = System.Windows.Forms;
 using WinFormsScreen = System.Windows.Forms.Screen;
 using WinFormsSystemInformation = System.Windows.Forms.SystemInformation;
-using WinFormsToolStripItem = System.Windows.Forms.ToolStripItem;
 using WinFormsToolStripSeparator = System.Windows.Forms.ToolStripSeparator;
 
 namespace EasyPlanDesktop;
@@ -259,7 +258,7 @@ public partial class MainWindow : Window
         // Escape is consumed before the page sees it. The switch is queued so the mode change runs
         // after this key event finishes.
         e.Handled = true;
-        Dispatcher.BeginInvoke(new Action(EnterWallpaperMode));
+        Dispatcher.BeginInvoke(EnterWallpaperMode);
     }
 
     private void Browser_NavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
@@ -487,7 +486,7 @@ public partial class MainWindow : Window
             bounds.Top,
             Math.Max(1, bounds.Width),
             Math.Max(1, bounds.Height),
-            0x0064u); // SWP_NOZORDER | SWP_FRAMECHANGED | SWP_SHOWWINDOW
+            NativeMethods.SWP_NOZORDER | NativeMethods.SWP_FRAMECHANGED | NativeMethods.SWP_SHOWWINDOW);
 
         if (_presentationHostReady)
         {
@@ -829,7 +828,7 @@ public partial class MainWindow : Window
             nint.Zero,
             nint.Zero,
             nint.Zero,
-            0x0105u); // RDW_INVALIDATE | RDW_ERASE | RDW_UPDATENOW
+            NativeMethods.RDW_INVALIDATE | NativeMethods.RDW_ERASE | NativeMethods.RDW_UPDATENOW);
         NativeMethods.DwmFlush();
     }
 
@@ -938,7 +937,7 @@ public partial class MainWindow : Window
             Show();
             if (_windowHandle != nint.Zero && NativeMethods.IsWindow(_windowHandle))
             {
-                NativeMethods.ShowWindow(_windowHandle, 8);
+                NativeMethods.ShowWindow(_windowHandle, NativeMethods.SW_SHOWNA);
             }
 
             if (_presentationHostReady)
