@@ -13,7 +13,7 @@ namespace EasyPlanDesktop.Services
   /// </summary>
   public sealed class DesktopWallpaperHost : IDisposable
   {
-    private HwndSource _presentationSource;
+    private HwndSource? _presentationSource;
     private IntPtr _interactiveParentHandle;
     private IntPtr _desktopWallpaperBaseHandle;
     private IntPtr _classicShellOwnerHandle;
@@ -52,7 +52,7 @@ namespace EasyPlanDesktop.Services
 
     public bool InitializePresentation(Visual rootVisual, IntPtr interactiveParentHandle, Rectangle clientBounds)
     {
-      if (rootVisual == null) throw new ArgumentNullException("rootVisual");
+      if (rootVisual == null) throw new ArgumentNullException(nameof(rootVisual));
       if (interactiveParentHandle == IntPtr.Zero || !NativeMethods.IsWindow(interactiveParentHandle))
         return false;
       // Repeat calls reuse the existing source. Only the stored parent handle and the bounds
@@ -77,7 +77,7 @@ namespace EasyPlanDesktop.Services
         ExtendedWindowStyle = 0
       };
 
-      HwndSource source = null;
+      HwndSource? source = null;
       try
       {
         source = new HwndSource(parameters);
@@ -386,7 +386,7 @@ namespace EasyPlanDesktop.Services
       IntPtr host = DesktopHostHandle;
       IntPtr wallpaperBase = _desktopWallpaperBaseHandle;
       string previousStrategy = LastStrategy;
-      HwndSource source = _presentationSource;
+      HwndSource? source = _presentationSource;
       // Fields are cleared first, so the properties report no presentation and no attachment while
       // teardown runs.
       _presentationSource = null;
@@ -503,9 +503,8 @@ namespace EasyPlanDesktop.Services
     {
       int x = screenBounds.Left;
       int y = screenBounds.Top;
-      NativeMethods.RECT parentRect;
       if (parentHandle != IntPtr.Zero &&
-          NativeMethods.GetWindowRect(parentHandle, out parentRect))
+          NativeMethods.GetWindowRect(parentHandle, out NativeMethods.RECT parentRect))
       {
         x -= parentRect.Left;
         y -= parentRect.Top;
@@ -586,11 +585,10 @@ namespace EasyPlanDesktop.Services
 
       // Classic WorkerW teardown: detach first and then confirm Explorer actually destroys its WorkerW.
       NativeMethods.DwmFlush();
-      IntPtr teardownResult;
       // The reply is ignored. Success is judged only by whether the old host window disappears.
       NativeMethods.SendMessageTimeout(
         progman, NativeMethods.WM_SPAWN_WORKER, new IntPtr(0x0D),
-        IntPtr.Zero, NativeMethods.SMTO_NORMAL, 1000, out teardownResult);
+        IntPtr.Zero, NativeMethods.SMTO_NORMAL, 1000, out _);
 
       bool retired = !NativeMethods.IsWindow(previousHost);
       // Polls up to 20 times, 50 ms apart, so the wait is at most about one second.
@@ -679,6 +677,7 @@ namespace EasyPlanDesktop.Services
       strategy = "none";
       shellViewHandle = IntPtr.Zero;
       wallpaperBaseHandle = IntPtr.Zero;
+      // Both Progman lookups accept the class alone when no window also matches the title.
       IntPtr progman = NativeMethods.FindWindow("Progman", "Program Manager");
       if (progman == IntPtr.Zero)
         progman = NativeMethods.FindWindow("Progman", null);
@@ -691,13 +690,12 @@ namespace EasyPlanDesktop.Services
       // desktop background.
       long progmanExStyle = NativeMethods.GetWindowStyle(
         progman, NativeMethods.GWL_EXSTYLE);
-      // Both Progman lookups accept the class alone when no window also matches the title.
       if ((progmanExStyle & NativeMethods.WS_EX_NOREDIRECTIONBITMAP) != 0)
       {
         NativeMethods.SendMessageTimeout(
           progman, NativeMethods.WM_SPAWN_WORKER, new IntPtr(0x0D),
           new IntPtr(1), NativeMethods.SMTO_NORMAL, 1000,
-          out IntPtr raisedResult);
+          out IntPtr _);
         IntPtr raisedShellView = NativeMethods.FindWindowEx(
           progman, IntPtr.Zero, "SHELLDLL_DefView", null);
         IntPtr raisedWorkerW = IntPtr.Zero;
@@ -736,8 +734,7 @@ namespace EasyPlanDesktop.Services
       NativeMethods.SendMessageTimeout(progman, NativeMethods.WM_SPAWN_WORKER,
         IntPtr.Zero, IntPtr.Zero, NativeMethods.SMTO_NORMAL, 1000,
         out IntPtr _);
-      IntPtr ownerHandle;
-      IntPtr host = FindClassicWorker(out ownerHandle);
+      IntPtr host = FindClassicWorker(out IntPtr ownerHandle);
       // The 0x052C command can return before Explorer has materialized
       // the WorkerW sibling, so poll briefly.
       for (int retry = 0; retry < 6 && host == IntPtr.Zero; retry++)
@@ -800,14 +797,13 @@ namespace EasyPlanDesktop.Services
 
     private static IntPtr FindClassicWorker()
     {
-      IntPtr owner;
-      return FindClassicWorker(out owner);
+      return FindClassicWorker(out _);
     }
 
     private bool ShowClassicWallpaperHostBelowIcons()
     {
-      IntPtr presentation = DesktopHostHandle;
-      if (presentation == IntPtr.Zero || !NativeMethods.IsWindow(presentation))
+      IntPtr host = DesktopHostHandle;
+      if (host == IntPtr.Zero || !NativeMethods.IsWindow(host))
         return false;
 
       // A stale owner is replaced only when a fresh search still returns this same host. Without a
@@ -815,9 +811,8 @@ namespace EasyPlanDesktop.Services
       IntPtr owner = _classicShellOwnerHandle;
       if (owner == IntPtr.Zero || !NativeMethods.IsWindow(owner))
       {
-        IntPtr currentOwner;
-        IntPtr currentHost = FindClassicWorker(out currentOwner);
-        if (currentHost == presentation &&
+        IntPtr currentHost = FindClassicWorker(out IntPtr currentOwner);
+        if (currentHost == host &&
             currentOwner != IntPtr.Zero && NativeMethods.IsWindow(currentOwner))
         {
           owner = currentOwner;
@@ -828,11 +823,11 @@ namespace EasyPlanDesktop.Services
       {
         // Inserting after the owner places the host directly below the window that carries the
         // desktop icons.
-        return NativeMethods.SetWindowPos(presentation, owner, 0, 0, 0, 0,
+        return NativeMethods.SetWindowPos(host, owner, 0, 0, 0, 0,
           NativeMethods.SWP_SHOWWINDOW | NativeMethods.SWP_NOMOVE |
           NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOACTIVATE);
       }
-      return NativeMethods.ShowWindow(presentation, NativeMethods.SW_SHOWNA);
+      return NativeMethods.ShowWindow(host, NativeMethods.SW_SHOWNA);
     }
 
     /// <summary>
