@@ -77,8 +77,6 @@ public partial class SizeAdjustWindow : Window
 
     private bool TryReadSize(out int width, out int height)
     {
-        width = 0;
-        height = 0;
         var widthOk = int.TryParse(WidthTextBox.Text.Trim(), out width);
         var heightOk = int.TryParse(HeightTextBox.Text.Trim(), out height);
         if (!widthOk || !heightOk)
@@ -98,7 +96,7 @@ public partial class SizeAdjustWindow : Window
 
     private void Save_Click(object sender, RoutedEventArgs e)
     {
-        if (!(UseCustomBoundsCheckBox.IsChecked == true))
+        if (UseCustomBoundsCheckBox.IsChecked != true)
         {
             Result.UseCustomBounds = false;
             Result.WindowX = 0;
