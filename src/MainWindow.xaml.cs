@@ -501,11 +501,11 @@ public partial class MainWindow : Window
         // Health checks only run in wallpaper mode and outside hidden mode.
         if (_hiddenModeActive || !_wallpaperMode) return;
 
-        // Losing MainWindow's own handle cannot be repaired in place, so the whole application
-        // restarts.
-        if (!NativeMethods.IsWindow(_windowHandle))
+        // Losing MainWindow's own handle, or the presentation window that an Explorer restart
+        // destroys with its host, cannot be repaired in place, so the whole application restarts.
+        if (!NativeMethods.IsWindow(_windowHandle) || !_wallpaperHost.IsPresentationInitialized)
         {
-            LogService.Warn("MainWindow HWND가 사라져 EasyPlan을 재시작합니다.");
+            LogService.Warn("MainWindow 또는 presentation HWND가 사라져 EasyPlan을 재시작합니다.");
             RequestApplicationRestart();
             return;
         }
